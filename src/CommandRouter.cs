@@ -13,7 +13,7 @@ namespace MosswartMassacre
         private readonly Dictionary<string, (Action<string[]> handler, string description)> _commands =
             new Dictionary<string, (Action<string[]>, string)>(StringComparer.OrdinalIgnoreCase);
 
-        internal void Register(string name, Action<string[]> handler, string description)
+        internal void Register(string name, Action<string[]> handler, string description = "")
         {
             // Registering a name again replaces the earlier handler instead of throwing.
             _commands[name] = (handler, description);

@@ -1,14 +1,15 @@
 namespace MosswartMassacre
 {
     /// <summary>
-    /// Different means the local file exists but its hash does not match the remote one. Missing
-    /// means there is no local copy.
+    /// UpdateAvailable means the local file exists but its hash does not match the remote one.
+    /// NotDownloaded means there is no local copy. Error means the file could not be checked.
     /// </summary>
     internal enum MetaFileSyncStatus
     {
-        Current,
-        Missing,
-        Different
+        UpToDate,
+        NotDownloaded,
+        UpdateAvailable,
+        Error
     }
 
     internal sealed class MetaFileEntry

@@ -433,6 +433,7 @@ namespace MosswartMassacre
         /// Callers get a copy, so changing it does not alter the stored list.
         /// </summary>
         public List<string> AvailableNavFiles => new List<string>(availableNavFiles);
+        public string VTankDirectory { get { InitializeVTankDirectory(); return vtankProfilesDirectory; } }
         
         private bool disposed = false;
         private NavRoute currentRoute = null;

@@ -251,7 +251,7 @@ namespace MosswartMassacre
                     _killTracker,
                     rareTracker: null,
                     onRareCountChanged: count => ViewManager.UpdateRareCount(count),
-                    onGroupChatEcho: msg => MyHost?.Actions.InvokeChatParser("/a " + msg)
+                    onAllegianceReport: msg => MyHost?.Actions.InvokeChatParser("/a " + msg)
                 );
                 _gameEventRouter = new GameEventRouter(this);
 

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Mag.Shared;   // for full_inventory MyWorldObject list
 using MosswartMassacre;
-using MosswartMassacre.Movement;
 
 namespace MosswartMassacre
 {
@@ -19,7 +18,7 @@ namespace MosswartMassacre
     /// </summary>
     public static class WebSocket
     {
-        private static readonly Uri WsEndpoint = new Uri("wss://telemetry-server.example/websocket/");
+        private static Uri WsEndpoint => new Uri(PluginSettings.Instance?.WebSocketUrl ?? new PluginSettings().WebSocketUrl);
         private const string SharedSecret = "your_shared_secret";
         private static string SessionId = "";
         private const int IntervalSec = 5;
@@ -499,7 +498,7 @@ namespace MosswartMassacre
                 prismatic_taper = (_gameStats?.CachedPrismaticCount ?? 0).ToString(),
                 vt_state = metaState,
                 memory = telemetry.MemoryBytes,
-                cpu = telemetry.GetCpuUsage(intervalMs: 500),
+                cpu = telemetry.GetCpuUsage(sampleMs: 500),
                 handles = telemetry.HandleCount
             };
 
