@@ -1163,7 +1163,7 @@ namespace MosswartMassacre
 
             _commandRouter.Register("meta", (args) =>
             {
-                RareMetaEnabled = !RareMetaEnabled;
+                ToggleRareMeta();
                 WriteToChat("Rare meta state is now " + (RareMetaEnabled ? "ON" : "OFF"));
                 ViewManager.SetRareMetaToggleState(RareMetaEnabled);
             },
