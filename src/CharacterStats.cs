@@ -349,7 +349,7 @@ namespace MosswartMassacre
                 }
 
                 // 5. Derived calculations
-                int pcLevel = cf.EffectiveAttribute[CharFilterAttributeType.Strength];
+                int pcLevel = cf.Level;
                 int monarchBonus = cf.GetCharProperty(230);
                 // Example: with a value of 100 and a bonus of 1, this gives 150*100 + 1*30*100 =
                 // 18000.

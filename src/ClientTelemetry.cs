@@ -9,8 +9,9 @@ public class ClientTelemetry
 {
     private readonly Process _proc = Process.GetCurrentProcess();
 
-    public long MemoryBytes => _proc.WorkingSet64;
-    public int HandleCount  => _proc.HandleCount;
+    // Refresh drops the values the process object cached on its first read.
+    public long MemoryBytes { get { _proc.Refresh(); return _proc.WorkingSet64; } }
+    public int HandleCount  { get { _proc.Refresh(); return _proc.HandleCount; } }
 
     public float GetCpuUsage(int sampleMs = 500)
     {

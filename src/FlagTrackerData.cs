@@ -434,7 +434,9 @@ namespace MosswartMassacre
                         else
                         {
                             // Handle special cases for augmentations without specific IDs
-                            if (aug.Name == "Asheron's Lesser Benediction")
+                            // The health augmentation is counted from the Asheron's Lesser
+                            // Benediction items in the pack.
+                            if (aug.Name == "10% Health Increase")
                             {
                                 aug.CurrentValue = CountAsheronsLesserBenediction();
                             }
@@ -1867,8 +1869,7 @@ namespace MosswartMassacre
                     foreach (var weapon in category.Value)
                     {
                         var foundItem = allItems.FirstOrDefault(item => 
-                            item.Name.Contains(weapon.Name) || 
-                            weapon.Name.Contains(item.Name));
+                            item.Name.Contains(weapon.Name));
                         
                         if (foundItem != null)
                         {

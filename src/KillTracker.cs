@@ -1,5 +1,4 @@
 using System;
-using System.Timers;
 using System.Text.RegularExpressions;
 
 namespace MosswartMassacre
@@ -15,14 +14,14 @@ namespace MosswartMassacre
         private DateTime _lastKillTime = DateTime.Now;
         private DateTime _statsStartTime = DateTime.Now;
         /// <summary>
-        /// Kill and rate fields are written from the timer thread and the chat handler without
-        /// locking.
+        /// Kill and rate fields are written by the timer and the chat handler, both on the game
+        /// thread, so they need no locking.
         /// </summary>
         private double _killsPer5Min = 0;
         private double _killsPerHour = 0;
         private int _sessionDeaths = 0; // Deaths this session
         private int _totalDeaths = 0; // Total deaths from character stats
-        private System.Timers.Timer _updateTimer;
+        private System.Windows.Forms.Timer _updateTimer;
         private readonly Action<int, double, double> _onStatsUpdated;
         private readonly Action<TimeSpan> _onElapsedUpdated;
 
@@ -88,10 +87,10 @@ namespace MosswartMassacre
         /// <summary>Starts the kill tracking timer that updates stats every second.</summary>
         internal void Start()
         {
-            // Fires every second on a thread-pool thread, so callbacks do not run on the game
-            // thread.
-            _updateTimer = new System.Timers.Timer(Constants.StatsUpdateIntervalMs);
-            _updateTimer.Elapsed += UpdateStats;
+            // A Forms timer made on the game thread ticks every second there, so a tick never runs
+            // beside the chat handler or a reset.
+            _updateTimer = new System.Windows.Forms.Timer { Interval = Constants.StatsUpdateIntervalMs };
+            _updateTimer.Tick += UpdateStats;
             _updateTimer.Start();
         }
 
@@ -147,7 +146,7 @@ namespace MosswartMassacre
             _onStatsUpdated?.Invoke(_totalKills, _killsPer5Min, _killsPerHour);
         }
 
-        private void UpdateStats(object sender, ElapsedEventArgs e)
+        private void UpdateStats(object sender, EventArgs e)
         {
             try
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -145,12 +146,11 @@ namespace MosswartMassacre
                             break;
                         }
 
-                        // Coordinates are parsed with the current culture's number format, so a
-                        // decimal separator that differs from the file's makes every waypoint fail
-                        // here.
-                        if (!double.TryParse(ewStr.Trim(), out double ew) || 
-                            !double.TryParse(nsStr.Trim(), out double ns) || 
-                            !double.TryParse(zStr.Trim(), out double z))
+                        // Nav files always write coordinates with a dot, whatever the system's
+                        // locale, so they are parsed with the invariant culture.
+                        if (!double.TryParse(ewStr.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double ew) || 
+                            !double.TryParse(nsStr.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double ns) || 
+                            !double.TryParse(zStr.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double z))
                         {
                             PluginCore.WriteToChat($"Navigation: Invalid coordinates at waypoint {waypointsLoaded + 1} in {FileName}");
                             break;
@@ -173,9 +173,9 @@ namespace MosswartMassacre
                         // Skip waypoint type-specific data (but don't count it in our loop)
                         if (!SkipWaypointData(sr, waypointType))
                         {
-                            // waypointsLoaded has already been incremented, so this message
-                            // reports the number after the waypoint that actually failed.
-                            PluginCore.WriteToChat($"Navigation: Failed to parse waypoint {waypointsLoaded + 1} data in {FileName}");
+                            // waypointsLoaded has already been incremented, so it is the number of
+                            // the waypoint that failed.
+                            PluginCore.WriteToChat($"Navigation: Failed to parse waypoint {waypointsLoaded} data in {FileName}");
                             break;
                         }
                     }
@@ -327,7 +327,7 @@ namespace MosswartMassacre
                 // waypoints give more than 500 segments.
                 if (waypoints.Count > 501)
                 {
-                    PluginCore.WriteToChat($"Navigation: Large route - showing {maxSegments} of {waypoints.Count} segments");
+                    PluginCore.WriteToChat($"Navigation: Large route - showing {maxSegments} of {waypoints.Count - 1} segments");
                 }
             }
             catch (Exception ex)
@@ -563,6 +563,7 @@ namespace MosswartMassacre
                 if (!File.Exists(fullPath))
                 {
                     PluginCore.WriteToChat($"Navigation file '{navFileName}' not found");
+                    RouteChanged?.Invoke(this, EventArgs.Empty);
                     return false;
                 }
 
@@ -573,6 +574,7 @@ namespace MosswartMassacre
                 {
                     currentRoute.Dispose();
                     currentRoute = null;
+                    RouteChanged?.Invoke(this, EventArgs.Empty);
                     return false;
                 }
 

@@ -83,12 +83,16 @@ namespace MosswartMassacre
             private double bestHourlyKills = 0;
             private DateTime sessionStartTime;
             private string _metasSearchText = string.Empty;
+            // Made on the game thread with the view; the metas tasks hand their window updates to it.
+            private readonly System.Threading.SynchronizationContext _gameThread = new System.Windows.Forms.WindowsFormsSynchronizationContext();
 
             public VVSTabbedMainView(PluginCore core) : base(core)
             {
                 instance = this;
                 sessionStartTime = DateTime.Now;
             }
+
+            private void OnGameThread(Action update) => _gameThread.Post(_ => update(), null);
 
             public static void ViewInit()
             {
@@ -758,6 +762,8 @@ namespace MosswartMassacre
                     // Reset local stats tracking
                     sessionStartTime = DateTime.Now;
                     bestHourlyKills = 0;
+                    if (lblBestHourValue != null)
+                        lblBestHourValue.Text = $"{bestHourlyKills:F2} kills/hr";
                     
                     // Update display
                     UpdateStatistics();
@@ -782,14 +788,17 @@ namespace MosswartMassacre
                         try
                         {
                             int count = await MetaSyncManager.RefreshCatalogAsync();
-                            PopulateMetasList();
-                            PopulateMetasSelection();
-                            UpdateMetasLastCheckLabel();
-                            UpdateMetasStatus($"Status: loaded {count} remote files");
+                            OnGameThread(() =>
+                            {
+                                PopulateMetasList();
+                                PopulateMetasSelection();
+                                UpdateMetasLastCheckLabel();
+                                UpdateMetasStatus($"Status: loaded {count} remote files");
+                            });
                         }
                         catch (Exception ex)
                         {
-                            UpdateMetasStatus("Status: refresh failed");
+                            OnGameThread(() => UpdateMetasStatus("Status: refresh failed"));
                             PluginCore.WriteToChat("[Metas] Refresh failed: " + ex.Message);
                         }
                     });
@@ -811,16 +820,19 @@ namespace MosswartMassacre
                         try
                         {
                             var summary = await MetaSyncManager.CheckStatusesAsync();
-                            PopulateMetasList();
-                            PopulateMetasSelection();
-                            UpdateMetasLastCheckLabel();
-                            // Item1–Item4 of the tuple are shown as current, updates, missing, and
-                            // errors, in that order.
-                            UpdateMetasStatus($"Status: {summary.Item1} current, {summary.Item2} updates, {summary.Item3} missing, {summary.Item4} errors");
+                            OnGameThread(() =>
+                            {
+                                PopulateMetasList();
+                                PopulateMetasSelection();
+                                UpdateMetasLastCheckLabel();
+                                // Item1–Item4 of the tuple are shown as current, updates, missing, and
+                                // errors, in that order.
+                                UpdateMetasStatus($"Status: {summary.Item1} current, {summary.Item2} updates, {summary.Item3} missing, {summary.Item4} errors");
+                            });
                         }
                         catch (Exception ex)
                         {
-                            UpdateMetasStatus("Status: update check failed");
+                            OnGameThread(() => UpdateMetasStatus("Status: update check failed"));
                             PluginCore.WriteToChat("[Metas] Update check failed: " + ex.Message);
                         }
                     });
@@ -841,16 +853,19 @@ namespace MosswartMassacre
                         try
                         {
                             var summary = await MetaSyncManager.DownloadOutdatedAsync();
-                            PopulateMetasList();
-                            PopulateMetasSelection();
-                            UpdateMetasLastCheckLabel();
-                            // Item1–Item4 are shown as downloaded, skipped, failed, and backups,
-                            // in that order.
-                            UpdateMetasStatus($"Status: downloaded {summary.Item1}, skipped {summary.Item2}, failed {summary.Item3}, backups {summary.Item4}");
+                            OnGameThread(() =>
+                            {
+                                PopulateMetasList();
+                                PopulateMetasSelection();
+                                UpdateMetasLastCheckLabel();
+                                // Item1–Item4 are shown as downloaded, skipped, failed, and backups,
+                                // in that order.
+                                UpdateMetasStatus($"Status: downloaded {summary.Item1}, skipped {summary.Item2}, failed {summary.Item3}, backups {summary.Item4}");
+                            });
                         }
                         catch (Exception ex)
                         {
-                            UpdateMetasStatus("Status: pull outdated failed");
+                            OnGameThread(() => UpdateMetasStatus("Status: pull outdated failed"));
                             PluginCore.WriteToChat("[Metas] Pull outdated failed: " + ex.Message);
                         }
                     });
@@ -882,14 +897,17 @@ namespace MosswartMassacre
                         try
                         {
                             var result = await MetaSyncManager.DownloadFileAsync(selection);
-                            PopulateMetasList();
-                            PopulateMetasSelection();
-                            UpdateMetasLastCheckLabel();
-                            UpdateMetasStatus($"Status: {result.Message}");
+                            OnGameThread(() =>
+                            {
+                                PopulateMetasList();
+                                PopulateMetasSelection();
+                                UpdateMetasLastCheckLabel();
+                                UpdateMetasStatus($"Status: {result.Message}");
+                            });
                         }
                         catch (Exception ex)
                         {
-                            UpdateMetasStatus("Status: download failed");
+                            OnGameThread(() => UpdateMetasStatus("Status: download failed"));
                             PluginCore.WriteToChat("[Metas] Download failed: " + ex.Message);
                         }
                     });
@@ -1262,9 +1280,9 @@ namespace MosswartMassacre
                     // Subscribe to visualization events
                     if (PluginCore.navVisualization != null)
                     {
-                        // This lambda is never removed in Dispose, so the visualization still
-                        // holds this view after disposal.
-                        PluginCore.navVisualization.RouteChanged += (s, e) => UpdateNavigationStatus();
+                        // Removed first, so a second init does not subscribe twice, and again in Dispose.
+                        PluginCore.navVisualization.RouteChanged -= OnRouteChanged;
+                        PluginCore.navVisualization.RouteChanged += OnRouteChanged;
                     }
                 }
                 catch (Exception ex)
@@ -1272,6 +1290,8 @@ namespace MosswartMassacre
                     PluginCore.WriteToChat("Error initializing navigation system: " + ex.Message);
                 }
             }
+
+            private void OnRouteChanged(object sender, EventArgs e) => UpdateNavigationStatus();
 
             private void RefreshNavFileList()
             {
@@ -1685,11 +1705,10 @@ namespace MosswartMassacre
                             for (int i = 0; i < cmbMetaSelection.Count; i++)
                             {
                                 string candidate = ((VirindiViewService.Controls.HudStaticText)cmbMetaSelection[i]).Text;
-                                // The match is a suffix test on the label, not an equality test on
-                                // the path. A path that ends another path's text can select the
-                                // earlier row of the two.
+                                // The label must end with "] " and the whole path, so a path that
+                                // only ends another path's text does not match.
                                 if (!string.IsNullOrWhiteSpace(candidate) &&
-                                    candidate.EndsWith(previousSelection, StringComparison.OrdinalIgnoreCase))
+                                    candidate.EndsWith("] " + previousSelection, StringComparison.OrdinalIgnoreCase))
                                 {
                                     selectedIndex = i;
                                     break;
@@ -1905,6 +1924,9 @@ namespace MosswartMassacre
 
                         if (btnDownloadSelectedMeta != null)
                             btnDownloadSelectedMeta.Hit -= OnDownloadSelectedMetaClick;
+
+                        if (PluginCore.navVisualization != null)
+                            PluginCore.navVisualization.RouteChanged -= OnRouteChanged;
                     }
                     catch (Exception ex)
                     {

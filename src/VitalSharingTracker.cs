@@ -205,6 +205,9 @@ namespace MosswartMassacre
                 _timer = null;
             }
 
+            // Peer actions queued before the stop are dropped, not replayed after a restart.
+            lock (_queueLock) _networkActionQueue.Clear();
+
             // Announce unsubscription
             try
             {
@@ -638,8 +641,8 @@ namespace MosswartMassacre
                 int spellId;
                 int target;
 
-                // Once any attempt has been recorded, every "You cast" line is credited to the
-                // last attempted spell and target. The regex path only runs before the first
+                // Once any attempt has been recorded, the next "You cast" line is credited to the
+                // last attempted spell and target, once. The regex path only runs before the first
                 // attempt.
                 if (_lastAttemptedSpellId != 0)
                 {
@@ -648,6 +651,8 @@ namespace MosswartMassacre
                     if (_lastCastSuccessSpellId == _lastAttemptedSpellId &&
                         (DateTime.UtcNow - _lastCastSuccess) < TimeSpan.FromMilliseconds(50))
                         return;
+                    // The last attempt was already credited; a later cast line is another spell.
+                    if (_lastCastSuccess >= _lastCastAttempt) return;
 
                     if (!IsDebuffSpell(_lastAttemptedSpellId)) return;
                     spellId = _lastAttemptedSpellId;

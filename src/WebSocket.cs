@@ -83,16 +83,20 @@ namespace MosswartMassacre
         /// </summary>
         private static async Task ConnectAndLoopAsync()
         {
+            // This loop's own token source and socket: after a Stop and a new Start the static
+            // ones belong to the new loop, so this one ends and leaves them alone.
+            var cts = _cts;
             // Keep retrying until disabled
-            while (_enabled && !_cts.IsCancellationRequested)
+            while (_enabled && !cts.IsCancellationRequested)
             {
+                ClientWebSocket ws = null;
                 try
                 {
                     // A fresh socket on every attempt, because a ClientWebSocket cannot be
                     // reconnected after it closes or aborts.
-                    _ws = new ClientWebSocket();
-                    _ws.Options.SetRequestHeader("X-Plugin-Secret", SharedSecret);
-                    await _ws.ConnectAsync(WsEndpoint, _cts.Token);
+                    _ws = ws = new ClientWebSocket();
+                    ws.Options.SetRequestHeader("X-Plugin-Secret", SharedSecret);
+                    await ws.ConnectAsync(WsEndpoint, cts.Token);
                     _logger?.Log($"[WebSocket] CONNECTED");
 
                     // Character name plus UTC start time, e.g. "Bob-20240101-120000"; rebuilt on
@@ -108,7 +112,7 @@ namespace MosswartMassacre
                     });
                     // Registration must be the first message so the server can link later
                     // telemetry to this player.
-                    await SendEncodedAsync(reg, _cts.Token);
+                    await SendEncodedAsync(reg, cts.Token);
                     _logger?.Log($"[WebSocket] REGISTERED");
 
                     // RECEIVE LOOP
@@ -117,7 +121,7 @@ namespace MosswartMassacre
                     // one send may be outstanding at the same time.
                     var receiveTask = Task.Run(async () =>
                     {
-                        while (_ws.State == WebSocketState.Open && !_cts.Token.IsCancellationRequested)
+                        while (ws.State == WebSocketState.Open && !cts.Token.IsCancellationRequested)
                         {
                             WebSocketReceiveResult res;
                             try
@@ -125,7 +129,7 @@ namespace MosswartMassacre
                                 // Only a single 4096-byte read is done; EndOfMessage is not
                                 // checked, so longer messages arrive in pieces that fail to parse
                                 // and are skipped.
-                                res = await _ws.ReceiveAsync(new ArraySegment<byte>(buffer), _cts.Token);
+                                res = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), cts.Token);
                             }
                             catch (OperationCanceledException) { break; }
                             catch (Exception ex)
@@ -175,7 +179,8 @@ namespace MosswartMassacre
                                 && string.Equals(env.PlayerName, CoreManager.Current.CharacterFilter.Name,
                                                  StringComparison.OrdinalIgnoreCase))
                             {
-                                OnServerCommand?.Invoke(env);
+                                try { OnServerCommand?.Invoke(env); }
+                                catch (Exception ex) { _logger?.Log($"[WebSocket] OnServerCommand error: {ex.Message}"); }
                             }
                         }
                         return;
@@ -185,12 +190,12 @@ namespace MosswartMassacre
                     _logger?.Log($"[WebSocket] Starting telemetry loop");
                     // Ends when SendEncodedAsync aborts the socket or Stop cancels, and control
                     // returns to the outer reconnect loop.
-                    while (_ws.State == WebSocketState.Open && !_cts.Token.IsCancellationRequested)
+                    while (ws.State == WebSocketState.Open && !cts.Token.IsCancellationRequested)
                     {
                         try
                         {
                             string json = BuildPayloadJson();
-                            await SendEncodedAsync(json, _cts.Token);
+                            await SendEncodedAsync(json, cts.Token);
                         }
                         catch (Exception ex)
                         {
@@ -200,13 +205,13 @@ namespace MosswartMassacre
                         }
 
                         // wait 5s or until cancelled
-                        try { await Task.Delay(TimeSpan.FromSeconds(IntervalSec), _cts.Token); }
+                        try { await Task.Delay(TimeSpan.FromSeconds(IntervalSec), cts.Token); }
                         catch (OperationCanceledException) { _logger?.Log($"[WebSocket] Telemetry loop cancelled"); break; }
                     }
 
                     // Waits for the receive task so the next attempt never overlaps a reader that
                     // is still using the old socket.
-                    _logger?.Log($"[WebSocket] Telemetry loop ended - State: {_ws?.State}, Cancelled: {_cts.Token.IsCancellationRequested}");
+                    _logger?.Log($"[WebSocket] Telemetry loop ended - State: {ws?.State}, Cancelled: {cts.Token.IsCancellationRequested}");
                     // wait for receive loop to end
                     await receiveTask;
                 }
@@ -224,13 +229,13 @@ namespace MosswartMassacre
                 }
                 finally
                 {
-                    var finalState = _ws?.State.ToString() ?? "null";
+                    var finalState = ws?.State.ToString() ?? "null";
                     _logger?.Log($"[WebSocket] Cleaning up connection - Final state: {finalState}");
                     // Runs on every exit path so a half-open socket is never carried into the next
                     // attempt.
-                    _ws?.Abort();
-                    _ws?.Dispose();
-                    _ws = null;
+                    ws?.Abort();
+                    ws?.Dispose();
+                    Interlocked.CompareExchange(ref _ws, null, ws);
                 }
 
                 // If we're toggled off, the loop ends; otherwise reconnect after a brief backoff
@@ -254,16 +259,18 @@ namespace MosswartMassacre
             // Waiting on the lock uses the caller's token; senders that pass
             // CancellationToken.None wait until the lock is free.
             await _sendLock.WaitAsync(token);
+            // The socket this send uses; a reconnect may put a new one in _ws meanwhile.
+            var ws = _ws;
             try
             {
-                if (_ws == null || _ws.State != WebSocketState.Open)
+                if (ws == null || ws.State != WebSocketState.Open)
                 {
                     // Messages sent while disconnected are dropped, not queued.
                     return; // Don't log on every attempt, reduces spam
                 }
 
                 var bytes = Encoding.UTF8.GetBytes(text);
-                await _ws.SendAsync(new ArraySegment<byte>(bytes),
+                await ws.SendAsync(new ArraySegment<byte>(bytes),
                                     WebSocketMessageType.Text, true, token);
                 // Success - no logging to reduce spam
             }
@@ -271,10 +278,10 @@ namespace MosswartMassacre
             {
                 _logger?.Log($"[WebSocket] Send error: {ex.Message}");
                 // After a failed send the socket is torn down, so the telemetry loop's state check
-                // fails and a reconnect follows.
-                _ws?.Abort();
-                _ws?.Dispose();
-                _ws = null;
+                // fails and a reconnect follows. A newer socket in _ws is left alone.
+                ws.Abort();
+                ws.Dispose();
+                Interlocked.CompareExchange(ref _ws, null, ws);
                 return;
             }
             finally

@@ -6,7 +6,7 @@ using System.Runtime;
 using System.Threading;
 using System.Timers;
 using VirindiViewService.Controls;
-using Timer = System.Threading.Timer;
+using Timer = System.Windows.Forms.Timer;
 
 namespace MosswartMassacre.Views
 {
@@ -37,7 +37,7 @@ namespace MosswartMassacre.Views
         private HudButton btnRefreshQuests;
 
         private FlagTrackerData data;
-        private System.Timers.Timer questUpdateTimer;
+        private Timer questUpdateTimer;
         private bool _disposed = false;
 
         /// <summary>
@@ -54,11 +54,10 @@ namespace MosswartMassacre.Views
                 data = new FlagTrackerData();
                 
                 // Initialize timer for quest updates
-                questUpdateTimer = new System.Timers.Timer(5000);
-                // This System.Timers.Timer raises Elapsed on a thread-pool thread, not the UI
-                // thread. It is only started once the view exists in InitializeView.
-                questUpdateTimer.Elapsed += OnQuestTimerUpdate;
-                questUpdateTimer.AutoReset = true;
+                questUpdateTimer = new Timer { Interval = 5000 };
+                // This Forms timer ticks on the UI thread, the thread that also redraws the list
+                // for the refresh buttons. It is only started once the view exists in InitializeView.
+                questUpdateTimer.Tick += OnQuestTimerUpdate;
             }
             catch (Exception ex)
             {
@@ -141,9 +140,10 @@ namespace MosswartMassacre.Views
                         
                         // Also schedule a delayed refresh to catch late data
                         Timer refreshTimer = null;
-                        // One-shot timer with a 4000 ms due time and no period, so it fires once
-                        // on a thread-pool thread. The callback disposes it.
-                        refreshTimer = new Timer((state) =>
+                        // Forms timer, so it ticks on the UI thread. The first tick disposes it,
+                        // so it fires once.
+                        refreshTimer = new Timer { Interval = 4000 };
+                        refreshTimer.Tick += (s, args) =>
                         {
                             try
                             {
@@ -160,11 +160,10 @@ namespace MosswartMassacre.Views
                             }
                             finally
                             {
-                                // The null check is needed for the case where the callback runs
-                                // before the assignment to refreshTimer has finished.
                                 refreshTimer?.Dispose();
                             }
-                        }, null, 4000, Timeout.Infinite);
+                        };
+                        refreshTimer.Start();
                     }
                 }
                 else
@@ -315,9 +314,10 @@ namespace MosswartMassacre.Views
                 if (view != null && !view.Visible && !_disposed)
                 {
                     Timer disposeTimer = null;
-                    // Disposal runs 100 ms later on a thread-pool thread, not inside the
-                    // visibility event.
-                    disposeTimer = new Timer((state) =>
+                    // Disposal runs 100 ms later on the UI thread, not inside the visibility
+                    // event.
+                    disposeTimer = new Timer { Interval = 100 };
+                    disposeTimer.Tick += (s, args) =>
                     {
                         try
                         {
@@ -337,7 +337,8 @@ namespace MosswartMassacre.Views
                             // Same self-disposing one-shot pattern as in the quest refresh above.
                             disposeTimer?.Dispose();
                         }
-                    }, null, 100, Timeout.Infinite);
+                    };
+                    disposeTimer.Start();
                 }
             }
             catch (Exception ex)
@@ -350,7 +351,7 @@ namespace MosswartMassacre.Views
         /// Fires every 5 seconds, only redrawing so the countdowns tick down. It never calls
         /// RefreshQuests. Errors are swallowed so a failed tick does not spam chat.
         /// </summary>
-        private void OnQuestTimerUpdate(object sender, ElapsedEventArgs e)
+        private void OnQuestTimerUpdate(object sender, EventArgs e)
         {
             try
             {
@@ -439,8 +440,9 @@ namespace MosswartMassacre.Views
                     PopulateQuestsList();
                     
                     // Schedule delayed refresh to catch late-arriving data
-                    System.Threading.Timer refreshTimer = null;
-                    refreshTimer = new System.Threading.Timer((state) =>
+                    Timer refreshTimer = null;
+                    refreshTimer = new Timer { Interval = 4000 };
+                    refreshTimer.Tick += (s, args) =>
                     {
                         try
                         {
@@ -454,7 +456,8 @@ namespace MosswartMassacre.Views
                         {
                             refreshTimer?.Dispose();
                         }
-                    }, null, 4000, System.Threading.Timeout.Infinite);
+                    };
+                    refreshTimer.Start();
                 }
                 else
                 {
@@ -899,7 +902,7 @@ namespace MosswartMassacre.Views
 
 
         /// <summary>
-        /// Also runs through the delayed hide path on a thread-pool thread. _disposed is checked
+        /// Also runs through the delayed hide path on the UI thread. _disposed is checked
         /// first so a second call does nothing.
         /// </summary>
         protected override void Dispose(bool disposing)
@@ -943,9 +946,8 @@ namespace MosswartMassacre.Views
                     {
                         questUpdateTimer.Stop();
                         // The handler is removed before Dispose so the timer no longer holds a
-                        // reference to this window. A tick already running on the thread pool can
-                        // still finish afterward.
-                        questUpdateTimer.Elapsed -= OnQuestTimerUpdate;
+                        // reference to this window.
+                        questUpdateTimer.Tick -= OnQuestTimerUpdate;
                         questUpdateTimer.Dispose();
                         questUpdateTimer = null;
                     }
