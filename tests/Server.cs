@@ -16,9 +16,9 @@ namespace MosswartMassacre.Tests
         private readonly Process _node;
         private readonly List<JObject> _received = new List<JObject>();
 
-        public Server(string updates = null, string metas = null)
+        public Server(string updates = null, string metas = null, int port = 0)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
+            var probe = new TcpListener(IPAddress.Loopback, port);
             probe.Start();
             Port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();

@@ -26,10 +26,15 @@ namespace MosswartMassacre.Tests
                 game.Core.World.Add(JObject.Parse("{\"id\":4001,\"name\":\"Mosswart\",\"class\":\"Monster\",\"ns\":12.3,\"ew\":45.6}"));
                 game.Core.World.Add(JObject.Parse("{\"id\":4002,\"name\":\"Far Portal\",\"class\":\"Portal\",\"ns\":20.3,\"ew\":45.6}"));
                 game.Core.World.Add(JObject.Parse("{\"id\":4003,\"name\":\"Near Portal\",\"class\":\"Portal\",\"ns\":12.35,\"ew\":45.6}"));
+                System.Action<CommandEnvelope> throwing = env => throw new System.InvalidOperationException("handler failed");
+                WebSocket.OnServerCommand += throwing;
                 server.Send("{\"player_name\":\"Someone Else\",\"command\":\"/mm frobnicate\"}");
                 server.Send("{\"player_name\":\"mossy moss\",\"command\":\"/mm report\"}");
+                server.Send("{\"player_name\":\"Mossy Moss\",\"command\":\"/mm deathstats\"}");
 
                 Assert.NotNull(game.WaitForLine("Total Kills: 0,"));
+                Assert.NotNull(game.WaitForLine("=== Death Tracking Statistics ==="));
+                WebSocket.OnServerCommand -= throwing;
                 Assert.True(game.WaitFor(() => server.OfType("vitals").Any(), 7000));
                 Assert.Contains(server.OfType("chat"), m => (string)m["chat"] == "Bob tells you, \"hi\"" && (int)m["colorIndex"] == 3);
                 Assert.Equal("Mosswart", (string)server.OfType("spawn").Single()["monster"]);
@@ -42,6 +47,18 @@ namespace MosswartMassacre.Tests
                 game.Core.GameChat("after disable", 0);
                 game.WaitFor(() => false, 500);
                 Assert.Equal(count, server.Received.Count);
+
+                // Stopped and started again while the old loop waits to reconnect: one loop goes on.
+                game.Type("/mm ws enable");
+                server.Dispose();
+                game.WaitFor(() => false, 500);
+                game.Type("/mm ws disable");
+                game.Type("/mm ws enable");
+                using (var again = new Server(port: server.Port))
+                {
+                    game.WaitFor(() => false, 5000);
+                    Assert.Single(again.OfType("register"));
+                }
             }
         }
 
@@ -105,7 +122,7 @@ namespace MosswartMassacre.Tests
         public void CharacterStatsCarryWhatTheServerMessagesSaid()
         {
             using (var server = new Server())
-            using (var game = new Game(server.SettingsJson(SocketOn)))
+            using (var game = new Game(server.SettingsJson(SocketOn), w => w["character"]["attributes"]["Strength"] = 100))
             {
                 var echo = game.Core.EchoFilter;
                 echo.RaiseServer(Decal.Adapter.Message.Parse("{\"type\":63408,\"event\":32,\"allegianceName\":\"Moss Guard\",\"allegianceSize\":3,\"followers\":1,\"records\":[" +
@@ -127,6 +144,7 @@ namespace MosswartMassacre.Tests
                 Assert.Equal(2, (int)stats["properties"]["181"]);
                 Assert.Null(stats["properties"]["43"]);
                 Assert.Equal("Specialized", (string)stats["skills"]["warmagic"]["training"]);
+                Assert.Equal(150 * 200 + 1 * 30 * 200, (int)stats["maxVitae"]);
             }
         }
 
@@ -175,6 +193,14 @@ namespace MosswartMassacre.Tests
                 Assert.True(game.WaitFor(() => { game.Core.Frame(); return vtank.HelperCalls.Count == 2; }));
                 Assert.Equal("PlayerUpdate 777 50/100 80/90 10/20", vtank.HelperCalls[0]);
                 Assert.Equal("SpellCast 1328 on 2002 for 240000 ms", vtank.HelperCalls[1]);
+
+                game.Core.EchoFilter.RaiseClient(Decal.Adapter.Message.Parse("{\"type\":63409,\"action\":74,\"target\":2002,\"spell\":1328}"));
+                game.Core.GameChat("You cast Imperil Other VI on Drudge Skulker.", 0);
+                game.WaitFor(() => false, 100);
+                game.Core.GameChat("You cast Major Strength on yourself.", 0);
+                Assert.True(game.WaitFor(() => server.OfType("share_cast_success").Any()));
+                game.WaitFor(() => false, 300);
+                Assert.Equal(2002, (int)server.OfType("share_cast_success").Single()["target_id"]);
 
                 game.Type("/mm vitalsharing overlay");
                 var rows = game.Control<VirindiViewService.Controls.HudList>("lstVitals");

@@ -45,7 +45,7 @@ namespace MosswartMassacre.Tests
         [Fact]
         public void FlagTrackerListsTheCharactersFlagsAndClosesWhenHidden()
         {
-            using (var game = new Game())
+            using (var game = new Game(editWorld: w => ((JArray)w["objects"]).Add(JObject.Parse("{\"id\":1101,\"name\":\"Asheron's Lesser Benediction\",\"class\":\"Misc\",\"container\":\"0x50000001\"}"))))
             {
                 game.Control<HudButton>("btnOpenFlagTracker").PerformHit();
                 var cantrips = game.Control<HudList>("lstCantrips");
@@ -56,6 +56,7 @@ namespace MosswartMassacre.Tests
 
                 var augs = game.Control<HudList>("lstAugmentations");
                 Assert.Contains(Enumerable.Range(0, augs.RowCount), r => Cell(augs, r, 0) == "Increased Spell Duration" && Cell(augs, r, 1) == "[3/5]");
+                Assert.Contains(Enumerable.Range(0, augs.RowCount), r => Cell(augs, r, 0) == "10% Health Increase" && Cell(augs, r, 1) == "[MAX]");
                 var recalls = game.Control<HudList>("lstRecallSpells");
                 Assert.Contains(Enumerable.Range(0, recalls.RowCount), r => Cell(recalls, r, 1) == "Recall the Sanctuary" && Cell(recalls, r, 2) == "Known");
                 var quests = game.Control<HudList>("lstQuests");
@@ -87,10 +88,14 @@ namespace MosswartMassacre.Tests
                 Assert.Equal(new[] { "None", "chase", "hunt" }, Enumerable.Range(0, combo.Count).Select(i => ((HudStaticText)combo[i]).Text));
 
                 combo.SetByUser(2);
-                game.Control<HudButton>("btnLoadRoute").PerformHit();
+                var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE"); // a comma locale
+                try { game.Control<HudButton>("btnLoadRoute").PerformHit(); }
+                finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
                 game.Control<HudCheckBox>("chkNavVisualizationEnabled").SetByUser(true);
                 var bars = game.Core.D3DService.Objects;
                 Assert.Equal(2, bars.Count(b => b.Visible));
+                Assert.Equal(12.35, bars.First(b => b.Visible).AnchorCoords[0], 3);
                 Assert.Equal("Status: hunt (3 points) - Visible", game.Control<HudStaticText>("lblNavStatus").Text);
 
                 combo.SetByUser(1);
