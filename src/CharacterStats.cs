@@ -159,9 +159,9 @@ namespace MosswartMassacre
                     long key = qw.Value<long>("key");
                     long value = qw.Value<long>("value");
 
-                    if (key == 6)
+                    if (key == Constants.AvailableLuminanceKey)
                         luminanceEarned = value;
-                    else if (key == 7)
+                    else if (key == Constants.MaximumLuminanceKey)
                         luminanceTotal = value;
                 }
 
@@ -203,9 +203,9 @@ namespace MosswartMassacre
                 int propertyKey = BitConverter.ToInt32(rawData, 5);
                 long value = BitConverter.ToInt64(rawData, 9);
 
-                if (propertyKey == 6)
+                if (propertyKey == Constants.AvailableLuminanceKey)
                     luminanceEarned = value;
-                else if (propertyKey == 7)
+                else if (propertyKey == Constants.MaximumLuminanceKey)
                     luminanceTotal = value;
             }
             catch (Exception ex)

@@ -279,12 +279,12 @@ namespace MosswartMassacre
                 ViewManager.ViewInit();
 
                 // Timers
-                vitalsTimer = new System.Timers.Timer(5000);
+                vitalsTimer = new System.Timers.Timer(Constants.VitalsUpdateIntervalMs);
                 vitalsTimer.Elapsed += SendVitalsUpdate;
                 vitalsTimer.Start();
 
                 commandTimer = new System.Windows.Forms.Timer();
-                commandTimer.Interval = 10;
+                commandTimer.Interval = Constants.CommandProcessIntervalMs;
                 commandTimer.Tick += ProcessPendingCommands;
                 commandTimer.Start();
 
@@ -567,12 +567,12 @@ namespace MosswartMassacre
             // Initialize character stats streaming timer (10 min) + immediate first send
             try
             {
-                characterStatsTimer = new System.Timers.Timer(600000); // 10 minutes
+                characterStatsTimer = new System.Timers.Timer(Constants.CharacterStatsIntervalMs); // 10 minutes
                 characterStatsTimer.Elapsed += OnCharacterStatsUpdate;
                 characterStatsTimer.AutoReset = true;
                 characterStatsTimer.Start();
                 // Send first snapshot after a short delay to let character data populate
-                var initialStatsTimer = new System.Timers.Timer(5000) { AutoReset = false };
+                var initialStatsTimer = new System.Timers.Timer(Constants.LoginDelayMs) { AutoReset = false };
                 initialStatsTimer.Elapsed += (s, args) =>
                 {
                     CharacterStats.CollectAndSend();
@@ -712,13 +712,13 @@ namespace MosswartMassacre
             {
                 if (characterStatsTimer == null)
                 {
-                    characterStatsTimer = new System.Timers.Timer(600000); // 10 minutes
+                    characterStatsTimer = new System.Timers.Timer(Constants.CharacterStatsIntervalMs); // 10 minutes
                     characterStatsTimer.Elapsed += OnCharacterStatsUpdate;
                     characterStatsTimer.AutoReset = true;
                     characterStatsTimer.Start();
                 }
                 // Send stats shortly after hot reload
-                var hotReloadStatsTimer = new System.Timers.Timer(5000) { AutoReset = false };
+                var hotReloadStatsTimer = new System.Timers.Timer(Constants.LoginDelayMs) { AutoReset = false };
                 hotReloadStatsTimer.Elapsed += (s, args) =>
                 {
                     CharacterStats.CollectAndSend();
@@ -830,10 +830,10 @@ namespace MosswartMassacre
                     else
                     {
                         // Fallback: Use player Z coordinate (same terrain level as portal)
-                        Coordinates playerCoords2 = Coordinates.Me;
-                        if (Math.Abs(playerCoords2.Z) > 0.1)
+                        Coordinates playerCoords = Coordinates.Me;
+                        if (Math.Abs(playerCoords.Z) > 0.1)
                         {
-                            z = playerCoords2.Z.ToString("F2", CultureInfo.InvariantCulture);
+                            z = playerCoords.Z.ToString("F2", CultureInfo.InvariantCulture);
                         }
                     }
                 }
@@ -842,10 +842,10 @@ namespace MosswartMassacre
                     // RawCoordinates or Vector3Object failed - try player Z fallback
                     try
                     {
-                        Coordinates playerCoords3 = Coordinates.Me;
-                        if (Math.Abs(playerCoords3.Z) > 0.1)
+                        Coordinates playerCoords = Coordinates.Me;
+                        if (Math.Abs(playerCoords.Z) > 0.1)
                         {
-                            z = playerCoords3.Z.ToString("F2", CultureInfo.InvariantCulture);
+                            z = playerCoords.Z.ToString("F2", CultureInfo.InvariantCulture);
                         }
                     }
                     catch
