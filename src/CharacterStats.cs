@@ -95,7 +95,7 @@ namespace MosswartMassacre
                 monarch = default;
                 patron = default;
 
-                MessageStruct records = ((MessageStruct)e.Message).Struct("records");
+                MessageStruct records = e.Message.Struct("records");
                 int playerId = Decal.Adapter.CoreManager.Current.CharacterFilter.Id;
 
                 Dictionary<int, int> treeParent = new Dictionary<int, int>();
@@ -149,7 +149,7 @@ namespace MosswartMassacre
         {
             try
             {
-                MessageStruct properties = ((MessageStruct)e.Message).Struct("properties");
+                MessageStruct properties = e.Message.Struct("properties");
 
                 // Process QWords: key 6 = luminance earned, key 7 = luminance total
                 MessageStruct qwords = properties.Struct("qwords");
@@ -195,7 +195,7 @@ namespace MosswartMassacre
         {
             try
             {
-                byte[] rawData = ((MessageStruct)e.Message).RawData;
+                byte[] rawData = e.Message.RawData;
                 // The payload is read as a 4-byte key at offset 5 followed by an 8-byte value at
                 // offset 9, which needs 5 + 4 + 8 = 17 bytes.
                 if (rawData.Length < 17) return;
@@ -221,7 +221,7 @@ namespace MosswartMassacre
         {
             try
             {
-                MessageStruct titles = ((MessageStruct)e.Message).Struct("titles");
+                MessageStruct titles = e.Message.Struct("titles");
                 // The list is cleared before any parsing, so an exception part way through leaves
                 // a partial list.
                 titlesList.Clear();

@@ -105,10 +105,8 @@ namespace MosswartMassacre
                                 raw, @"<[^>]+>", "");
 
             // 2) Trim stray \r\n, then collapse multi‑spaces
-            string single = System.Text.RegularExpressions.Regex.Replace(
+            return System.Text.RegularExpressions.Regex.Replace(
                                 noTell.TrimEnd('\r', '\n'), @"[ ]{2,}", " ");
-
-            return single;
         }
     }
 }

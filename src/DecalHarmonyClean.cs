@@ -91,33 +91,33 @@ namespace MosswartMassacre
                 foreach (var method in addChatTextMethods)
                 {
                     var paramInfo = method.GetParameters();
-                    string targetMethod;
+                    string prefixMethodName;
                     
                     // The prefix is chosen by parameter count alone. Harmony binds prefix
                     // arguments by name, so each prefix's parameter names must match those of the
                     // overload it is attached to.
                     if (paramInfo.Length == 2)
                     {
-                        targetMethod = "AddChatTextPrefixHooks";
+                        prefixMethodName = "AddChatTextPrefixHooks";
                     }
                     else if (paramInfo.Length == 3)
                     {
-                        targetMethod = "AddChatTextPrefixHooks3";
+                        prefixMethodName = "AddChatTextPrefixHooks3";
                     }
                     else
                     {
                         // Any overload that is neither 2- nor 3-parameter falls through to the
                         // one-string prefix.
-                        targetMethod = "AddChatTextPrefixHooksGeneric";
+                        prefixMethodName = "AddChatTextPrefixHooksGeneric";
                     }
                     
                     try
                     {
-                        ApplySinglePatch(method, targetMethod);
+                        ApplySinglePatch(method, prefixMethodName);
                     }
                     catch (Exception ex)
                     {
-                        AddDebugLog($"PatchHooksWrapper single patch failed ({targetMethod}): {ex.Message}");
+                        AddDebugLog($"PatchHooksWrapper single patch failed ({prefixMethodName}): {ex.Message}");
                     }
                 }
             }
@@ -158,30 +158,30 @@ namespace MosswartMassacre
                 foreach (var method in addChatTextMethods)
                 {
                     var paramInfo = method.GetParameters();
-                    string targetMethod;
+                    string prefixMethodName;
                     
                     // Host.Actions overloads are offset by one from HooksWrapper, so its
                     // 3-parameter form maps to the plain Host prefix.
                     if (paramInfo.Length == 3)
                     {
-                        targetMethod = "AddChatTextPrefixHost";
+                        prefixMethodName = "AddChatTextPrefixHost";
                     }
                     else if (paramInfo.Length == 4)
                     {
-                        targetMethod = "AddChatTextPrefixHost4";
+                        prefixMethodName = "AddChatTextPrefixHost4";
                     }
                     else
                     {
-                        targetMethod = "AddChatTextPrefixHostGeneric";
+                        prefixMethodName = "AddChatTextPrefixHostGeneric";
                     }
                     
                     try
                     {
-                        ApplySinglePatch(method, targetMethod);
+                        ApplySinglePatch(method, prefixMethodName);
                     }
                     catch (Exception ex)
                     {
-                        AddDebugLog($"PatchHostActions single patch failed ({targetMethod}): {ex.Message}");
+                        AddDebugLog($"PatchHostActions single patch failed ({prefixMethodName}): {ex.Message}");
                     }
                 }
 
@@ -226,8 +226,8 @@ namespace MosswartMassacre
                         // 3 find a match (Core2, Core3). For any other count, including
                         // AddStatusText overloads, GetMethod returns null and the method is left
                         // unpatched without a log entry.
-                        string targetMethod = $"AddChatTextPrefixCore{paramInfo.Length}";
-                        ApplySinglePatch(method, targetMethod);
+                        string prefixMethodName = $"AddChatTextPrefixCore{paramInfo.Length}";
+                        ApplySinglePatch(method, prefixMethodName);
                     }
                     catch (Exception ex)
                     {
@@ -439,7 +439,7 @@ namespace MosswartMassacre
                 string sourcePlugin = IdentifySourcePlugin(text);
                 string timestamp = DateTime.Now.ToString("HH:mm:ss");
                 
-                // Phase 2: Always send all messages to server - no local display/logging
+                // Always send all messages to server - no local display/logging
                 
                 // Send all messages to server if aggressive streaming enabled and connected
                 if (PluginCore.AggressiveChatStreamingEnabled && PluginCore.WebSocketEnabled)

@@ -366,8 +366,6 @@ namespace MosswartMassacre
             {
                 if (CoreManager.Current?.CharacterFilter?.Name == null) return;
 
-                _ = CoreManager.Current.CharacterFilter;
-
                 foreach (var category in AugmentationCategories)
                 {
                     foreach (var aug in category.Value)

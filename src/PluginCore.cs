@@ -866,7 +866,6 @@ namespace MosswartMassacre
         void OnDespawn(object sender, ReleaseObjectEventArgs e)
         {
             // Intentionally quiet
-            _ = e.Released.ObjectClass;
         }
         void OnCharacterDeath(object sender, DeathEventArgs e)
         {
