@@ -468,7 +468,7 @@ namespace MosswartMassacre
                                 // Property 12 is read as a stack size. Math.Max(1, ...) makes each
                                 // matching item count at least once, so a zero or negative stack
                                 // still adds 1.
-                                int stackValue = (int)valuesMethod.Invoke(item, new object[] { 12 });
+                                int stackValue = (int)valuesMethod.Invoke(item, new object[] { (int)LongValueKey.StackCount });
                                 total += Math.Max(1, stackValue);
                             }
                             else

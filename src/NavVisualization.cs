@@ -342,9 +342,9 @@ namespace MosswartMassacre
             {
                 // Calculate distance between waypoints
                 double distance = Math.Sqrt(
-                    Math.Pow((to.NS - from.NS) * 240, 2) + 
-                    Math.Pow((to.EW - from.EW) * 240, 2) +
-                    Math.Pow((to.Z - from.Z) * 240, 2)
+                    Math.Pow((to.NS - from.NS) * Coordinates.MetresPerUnit, 2) + 
+                    Math.Pow((to.EW - from.EW) * Coordinates.MetresPerUnit, 2) +
+                    Math.Pow((to.Z - from.Z) * Coordinates.MetresPerUnit, 2)
                 );
 
                 // Two waypoints at the same position give zero length and are skipped instead of
@@ -374,7 +374,7 @@ namespace MosswartMassacre
                 float orientEW = (float)from.EW;
                 // The orientation target uses the same Z scale and lift as the midpoint, so the
                 // bar slopes between the two heights.
-                float orientZ = (float)(from.Z * 240) + 0.1f;
+                float orientZ = (float)(from.Z * Coordinates.MetresPerUnit) + 0.1f;
                 
                 lineBox.OrientToCoords(orientNS, orientEW, orientZ, true);
 
